@@ -1,0 +1,3 @@
+namespace aqua.ProcessEngine.RanorexLogging {
+	public enum LoggerScriptExecutionStatus { Undefined, Successful, Failed, Blocked }
+}
