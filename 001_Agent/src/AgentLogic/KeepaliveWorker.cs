@@ -32,7 +32,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
         private static Timer _Timer;
         private static volatile Boolean _StillWorking = false;
 
-        private static volatile AgentServerExecutionStatus _AgentServerExecutionStatus = AgentServerExecutionStatus.IDLE;
+        private static volatile AgentServerExecutionStatus _AgentServerExecutionStatus = AgentServerExecutionStatus.Idle;
         private static int _KeepalivePeriod;
 
         #endregion
@@ -53,7 +53,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
             _KeepalivePeriod = AgentConfiguration.KeepAliveSendingFrequencyMs;
             TimerCallback kick = PeriodicalKeepAlive;
             _StillWorking = false;
-            _AgentServerExecutionStatus = AgentServerExecutionStatus.IDLE;
+            _AgentServerExecutionStatus = AgentServerExecutionStatus.Idle;
             PeriodicalKeepAlive(null);
             _Timer = new Timer(kick, null, _KeepalivePeriod, _KeepalivePeriod);
             _Log.Info("Keepalive Thread started.");

@@ -42,7 +42,7 @@ namespace aqua.ProcessEngine.RanorexLogging {
 				try {
 					_loggerWorking = true;
 					_currentProcessElementId = _processElementId;
-					_currentTestStepSuccess = LoggerScriptExecutionStatus.Successful;
+					_currentTestStepSuccess = LoggerScriptExecutionStatus.Passed;
 					RanorexAquaLog newEntry = new RanorexAquaLogTestStepStart(_currentProcessElementId, _logCounter++);
 					SerializeLogToFile(newEntry);
 				} finally {

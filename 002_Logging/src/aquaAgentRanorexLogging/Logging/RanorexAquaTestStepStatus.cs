@@ -1,3 +1,3 @@
 namespace aqua.ProcessEngine.RanorexLogging {
-	public enum LoggerScriptExecutionStatus { Undefined, Successful, Failed, Blocked }
+	public enum LoggerScriptExecutionStatus { Undefined, Passed, PassedBypassed, Failed, NotExecuted }
 }

@@ -1,11 +1,10 @@
 using aqua.Dto.Attachments;
-using aqua.Dto.ProcessEngine;
 using aqua.Dto.Utils;
 using aqua.ProcessEngine;
 using aqua.ProcessEngine.CommonLib;
+using aqua.ProcessEngine.Ranorex.AgentLogic.RanorexExecution;
 using aqua.ProcessEngine.RanorexLogging;
 using aqua.ProcessEngine.WebServiceProxy;
-using aqua.SharedConstants;
 using aqua.Utils;
 using log4net;
 using NetAgentsCommonLib;
@@ -186,7 +185,10 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
                                 else
                                 {
                                     _Log.Info("Compile succeeded, commencing execution");
-                                    Execute(ranorexInterface, task);
+                                    if (ranorexInterface.RanorexLicensePrecheck && !PrecheckRanorexLicense())
+                                        SendExecutionErrorMessage("No Ranorex license could be acquired, the task is not executed.");
+                                    else
+                                        Execute(ranorexInterface, task);
 
                                 }
                                 #endregion
@@ -679,11 +681,11 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
             // This method will take care of restarting the agent under the specific conditions
 
             // first, get the directory location of the original process
-            string processExePath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string processExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             // Now, setup the restarting process to use up the same directory as the actual process
             // but, make sure we restart the gui!
-            string restartPath = processExePath + @"\aquaAgentRanorexGui.exe";
+            string restartPath = Path.Combine(processExePath, "aquaAgentRanorexGui.exe");
 
 
             // Obviously, that it is possible that the process was called with a different folder name
