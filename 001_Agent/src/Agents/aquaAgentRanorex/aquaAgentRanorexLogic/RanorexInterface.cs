@@ -172,12 +172,9 @@ public static class AquaRunner
             ProjectHelper.WriteToFile(_directory, "AquaRunner.cs",
                 string.Format(RunnerTemplate, _logPath.Replace("\"", "\"\""), calls));
 
-            var compileItems = new StringBuilder("    <Compile Include=\"AquaRunner.cs\" />\n");
-            foreach (var script in _task.ProcessElements.Select(e => e.ProcessElement).Concat(_task.UtilityProcessElements)
-                .SelectMany(pe => pe.Scripts ?? new RanorexScriptFileWeb[0]).Where(s => s.FileName.EndsWith(".cs")))
-            {
-                compileItems.AppendFormat("    <Compile Include=\"{0}\" />\n", SecurityElement.Escape(script.FileName));
-            }
+            var compileItems = new StringBuilder();
+            foreach (var sourceFile in Directory.GetFiles(_directory, "*.cs"))
+                compileItems.AppendFormat("    <Compile Include=\"{0}\" />\n", SecurityElement.Escape(Path.GetFileName(sourceFile)));
             ProjectHelper.WriteToFile(_directory, Path.GetFileName(ProjectFile), string.Format(ProjectTemplate,
                 _assemblyName, _as32bit ? "x86" : "AnyCPU", SecurityElement.Escape(_loggerAssemblyPath), compileItems));
             return issues;
