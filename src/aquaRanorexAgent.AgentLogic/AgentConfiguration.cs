@@ -42,7 +42,8 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
         /// </summary>
         public static bool RestartAgentAfterExecution { get; set; }
 
-        public static bool AgentDebugMode  { get; set; }        public static string WindowTitle { get; set; }
+        public static bool AgentDebugMode  { get; set; }
+        public static string WindowTitle { get; set; }
         public static RanorexVersion?  _RanorexVersion { get; set; }
 
         static AgentConfiguration()

@@ -68,7 +68,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
             if (_Timer != null)
             {
                 _Timer.Dispose();
-                while ((_StillWorking))
+                while (_StillWorking)
                     Thread.Sleep(100);
             }
         }

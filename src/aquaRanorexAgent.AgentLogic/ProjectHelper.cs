@@ -8,8 +8,8 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
     {
         public static void WriteToFile(string _path, string _scriptFileName, string _scriptContent)
         {
-            var nextNameSpace = string.Format("{0}{1}{2}", _path, Path.DirectorySeparatorChar, _scriptFileName);
-            using (var sw = File.CreateText(nextNameSpace))
+            var filePath = string.Format("{0}{1}{2}", _path, Path.DirectorySeparatorChar, _scriptFileName);
+            using (var sw = File.CreateText(filePath))
             {
                 sw.Write(_scriptContent);
             }

@@ -27,7 +27,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
         private static readonly XmlSerializer _xmlSerializer =
             new XmlSerializer(typeof(RanorexScriptFileWeb[]));
 
-        private static volatile bool _KeepExecutioning;
+        private static volatile bool _KeepExecuting;
         private static volatile bool _StillWorking;
         private static Thread _ExecutionPollerThread;
         private static aquaAgentWebservice _WebService;
@@ -45,7 +45,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
             
             // Start the execution Thread
             _ExecutionPollerThread = new Thread(ExecutionThread);
-            _KeepExecutioning = true;
+            _KeepExecuting = true;
             _ExecutionPollerThread.Start();
 
             AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnProcessExit);
@@ -63,7 +63,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
 
         static void OnProcessExit(object sender, EventArgs e)
         {
-            if (_KeepExecutioning)
+            if (_KeepExecuting)
             {
                 String message = "The Ranorex agent has been terminated unexpectedly. The Ranorex agent will be restarted automatically.\r\n"+
                     "Most probably, there was a problem with the Ranorex license. You might want to activate the Ranorex license precheck in the agent's config to prevent the agent from terminating because of licensing problems.";
@@ -74,7 +74,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
         }
         public static void StopExecution()
         {
-            _KeepExecutioning = false;
+            _KeepExecuting = false;
             while (_StillWorking)
             {
                 // Wait for execution-thread to finish
@@ -90,7 +90,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
             WorkDirManager workDirManager = new WorkDirManager(AgentConfiguration.TempDirectory, AgentConfiguration.MaxWorkDirAge);
             int idleCounter = 0;
 
-            while (_KeepExecutioning)
+            while (_KeepExecuting)
             {
                 RanorexTaskWeb taskWeb = null;
 
@@ -222,7 +222,7 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
                     //Restart system after execution to start in a clean environment
                     if (AgentConfiguration.RestartAgentAfterExecution)
                     {
-                        _KeepExecutioning = false;
+                        _KeepExecuting = false;
                         restart();
                         Process.GetCurrentProcess().CloseMainWindow();
                     }
@@ -366,8 +366,6 @@ namespace aqua.ProcessEngine.Ranorex.AgentLogic
         {
             Dictionary<int, int> _peIdToPeeId = new Dictionary<int, int>();
             Dictionary<int, String> _peIdToName = new Dictionary<int, String>();
-            Dictionary<int, RanorexProcessElementStatusUpdateWeb> existingProcessElementUpdates
-                = new Dictionary<int, RanorexProcessElementStatusUpdateWeb>();
             List<int> unfinishedPeeIds = new List<int>(_task.ProcessElementExecutionIds);
 
             for (int i = 0; i < _task.ProcessElementExecutionIds.Count; i++)

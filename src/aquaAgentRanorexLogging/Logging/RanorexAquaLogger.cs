@@ -145,7 +145,7 @@ namespace aqua.ProcessEngine.RanorexLogging {
 			object result = null;
 			if (File.Exists(_filePath)) {
 				Exception e = null;
-				for (int i = 0; i < 0xA; i++) {
+				for (int i = 0; i < 10; i++) {
 					try {
 						Stream stream = File.Open(_filePath, FileMode.Open);
 						BinaryFormatter bformatter = new BinaryFormatter();
